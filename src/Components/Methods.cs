@@ -24,6 +24,7 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Convert = RvUtils.Engine.Convert;
+using Group = Autodesk.Revit.DB.Group;
 
 namespace RvDeepClean.Components
 {
@@ -689,13 +690,13 @@ namespace RvDeepClean.Components
                 bool hasWarningB = Regex.IsMatch(warnText.ToLower().Trim(), warnPattern);
                 if (!hasWarningA && !hasWarningB) continue;
 
-                // The failing ids are sorted so that "first" and "last" mean lowest and highest
-                // element id. For example, with ids 10, 12 and 15 and First selected, 10 is kept
+                // The failing ids are sorted so that "oldest" and "newest" mean lowest and highest
+                // element id. For example, with ids 10, 12 and 15 and Oldest selected, 10 is kept
                 // and 12 and 15 are deleted.
                 var failElemIds = warn.GetFailingElements().OrderBy(x => x.IntegerValue).ToList();
                 if (failElemIds.Count < 2) continue;
 
-                int indexToKeep = config.DuplicateToKeep == DupeToKeep.First ? 0 : (failElemIds.Count - 1);
+                int indexToKeep = config.DuplicateToKeep == DuplicateElemToKeep.Oldest ? 0 : (failElemIds.Count - 1);
                 failElemIds.RemoveAt(indexToKeep);
                 duplicateIds.AddRange(failElemIds);
             }
