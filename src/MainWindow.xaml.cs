@@ -75,10 +75,9 @@ namespace RvDeepClean
             }
 
             // The purge itself runs through the shared event handler, not in this click handler.
-            // Executed is reset before Close, so Window_Closed does not show the purge tip for
-            // this request.
+            // Executed is set before Close, so Window_Closed shows the purge tip for this request.
             App.stringEventHandler.Raise("Purge");
-            App.aData.Executed = false;
+            App.aData.Executed = true;
             this.Close();
         }
         private void exportSettingsButton_Click(object sender, RoutedEventArgs e)
@@ -158,7 +157,7 @@ namespace RvDeepClean
             {
                 string msg = "For maximum file size reduction, please go to Manage, do Purge Unused 3 times, and then save your model.";
                 MessageBox.Show(msg, "", MessageBoxButton.OK, MessageBoxImage.Information);
-                App.aData.Executed = true;
+                App.aData.Executed = false;
             }
 
             // Clearing the static reference marks that no main window is open.

@@ -1670,27 +1670,20 @@ namespace RvDeepClean.Components
 
             c2.Dispose();
 
-            var structAssetsToDelete = new List<ElementId>();
             var structPropSetsToDelete = new List<ElementId>();
 
             FilteredElementCollector c3 = new FilteredElementCollector(doc)
                 .OfClass(typeof(PropertySetElement));
 
-            // A property set is listed for deletion when unused as a structural asset, and again
-            // when unused as a thermal asset. So an id can appear twice, for example a thermal set
-            // is listed as "not structural". Duplicates are skipped by SafeDelete once deleted.
+            // A property set is listed for deletion only when it is used neither as a structural
+            // asset nor as a thermal asset.
             foreach (var elem in c3)
             {
                 var idInt = elem.Id.IntegerValue;
 
-                if (!structuralAssetIdIntsInUse.Contains(idInt))
+                if (!structuralAssetIdIntsInUse.Contains(idInt) && !thermalAssetIdIntsInUse.Contains(idInt))
                 {
                     structPropSetsToDelete.Add(elem.Id);
-                }
-
-                if (!thermalAssetIdIntsInUse.Contains(idInt))
-                {
-                    structAssetsToDelete.Add(elem.Id);
                 }
             }
 
@@ -1698,7 +1691,6 @@ namespace RvDeepClean.Components
 
             materialsToDelete.AddRange(appearanceAssetsToDelete);
             materialsToDelete.AddRange(structPropSetsToDelete);
-            materialsToDelete.AddRange(structAssetsToDelete);
             SafeDelete(doc, materialsToDelete, "Purge Materials", config);
         }
 
@@ -1972,7 +1964,7 @@ namespace RvDeepClean.Components
                         continue;
                     }
 
-                    sIdIntsToKeep.Add(vs.Id.IntegerValue);
+                    sIdIntsToKeep.Add(vp.OwnerViewId.IntegerValue);
                 }
 
                 c1.Dispose();
