@@ -192,8 +192,7 @@ namespace Autodesk.Revit.DB
 
         private FilteredElementCollector Where(Func<Element, bool> test)
         {
-            IEnumerable<Element> before = items;
-            items = before.Where(test);
+            items = items.Where(test);
             return this;
         }
 

@@ -46,8 +46,9 @@ namespace Autodesk.Revit.DB
             {
                 // The rows of the inverse basis are the cross products of the columns over the
                 // determinant.
-                double det = BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
-                XYZ r0 = BasisY.CrossProduct(BasisZ) * (1 / det);
+                XYZ yz = BasisY.CrossProduct(BasisZ);
+                double det = BasisX.DotProduct(yz);
+                XYZ r0 = yz * (1 / det);
                 XYZ r1 = BasisZ.CrossProduct(BasisX) * (1 / det);
                 XYZ r2 = BasisX.CrossProduct(BasisY) * (1 / det);
                 return new Transform
