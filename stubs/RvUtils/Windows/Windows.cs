@@ -32,7 +32,11 @@ namespace RvUtils.Windows
             Content = panel;
             button.Click += (s, e) =>
             {
-                if (finished) Close();
+                if (finished)
+                {
+                    Close();
+                    return;
+                }
                 ProcessAborted = true;
                 button.IsEnabled = false;
             };
