@@ -183,11 +183,12 @@ namespace Autodesk.Revit.DB
             items = document.Elements;
         }
 
-        /// <summary>A view's elements: those it owns and the model elements.</summary>
+        /// <summary>A view's elements: those it owns and, if it shows the model, the model elements.</summary>
         public FilteredElementCollector(Document document, ElementId viewId)
         {
+            bool showsModel = (document.GetElement(viewId) as View)?.ShowsModel == true;
             items = document.Elements.Where(e => e.OwnerViewId == viewId ||
-                (!e.ViewSpecific && e.Category?.CategoryType == CategoryType.Model));
+                (showsModel && !e.ViewSpecific && e.Category?.CategoryType == CategoryType.Model));
         }
 
         private FilteredElementCollector Where(Func<Element, bool> test)

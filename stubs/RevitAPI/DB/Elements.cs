@@ -165,6 +165,9 @@ namespace Autodesk.Revit.DB
 
     public class ModelCurve : CurveElement { }
 
+    /// <summary>A straight model curve, such as a room, area or space separation line.</summary>
+    public class ModelLine : ModelCurve { }
+
     public class WorksetId
     {
         public WorksetId(int id) { IntegerValue = id; }

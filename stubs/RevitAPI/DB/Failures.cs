@@ -115,7 +115,7 @@ namespace Autodesk.Revit.Creation
         public DB.ModelCurve NewModelCurve(DB.Curve geometryCurve, DB.SketchPlane sketchPlane)
         {
             document.CheckModifiable();
-            var curve = new DB.ModelCurve();
+            var curve = geometryCurve is DB.Line ? new DB.ModelLine() : new DB.ModelCurve();
             curve.Geometry.Add(geometryCurve);
             return document.Add(curve);
         }

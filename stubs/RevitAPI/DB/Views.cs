@@ -34,6 +34,9 @@ namespace Autodesk.Revit.DB
         }
 
         public ViewType ViewType { get; }
+        /// <summary>Stand-in: whether the view shows model elements (not drafting views, sheets, legends or schedules).</summary>
+        internal bool ShowsModel => new[] { ViewType.FloorPlan, ViewType.CeilingPlan, ViewType.Elevation, ViewType.ThreeD,
+            ViewType.EngineeringPlan, ViewType.AreaPlan, ViewType.Section, ViewType.Detail }.Contains(ViewType);
         public bool IsTemplate { get; set; }
         public int Scale { get; set; } = 100;
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
@@ -78,9 +81,16 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<ElementId> placedViewIds = new List<ElementId>();
 
-        public ViewSheet() : base(ViewType.DrawingSheet) { }
+        private string sheetNumber;
 
-        public string SheetNumber { get; set; } = "";
+        public ViewSheet() : base(ViewType.DrawingSheet) { SheetNumber = ""; }
+
+        /// <summary>Also the sheet's own VIEWER_SHEET_NUMBER, as in Revit.</summary>
+        public string SheetNumber
+        {
+            get => sheetNumber;
+            set => SetParameter(BuiltInParameter.VIEWER_SHEET_NUMBER, sheetNumber = value);
+        }
 
         public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(placedViewIds);
 

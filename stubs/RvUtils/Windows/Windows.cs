@@ -69,7 +69,11 @@ namespace RvUtils.Windows
             button.IsEnabled = true;
         }
 
-        public void CloseFromOutside() => Dispatcher.Invoke(Close);
+        /// <summary>Closes the window while it is open; does nothing once the window has closed and its dispatcher shut down.</summary>
+        public void CloseFromOutside()
+        {
+            if (!Dispatcher.HasShutdownStarted) Dispatcher.Invoke(Close);
+        }
     }
 
     /// <summary>Lists the run's result items, sorted, under the caption.</summary>
