@@ -142,8 +142,8 @@ namespace RvDeepClean.Components
                 config.MaxErrorCount, config._AllowDeletion);
 
             // The failure handler is attached before any transaction and detached only after
-            // StartProcessing returns. Every commit in between is routed through it, including the
-            // sync.
+            // StartProcessing returns or throws. Every commit in between is routed through it,
+            // including the sync.
             app.FailuresProcessing += fHandler.DismissFailures;
             App.rUtils.uiControlledApp.DialogBoxShowing += ShowDialogBoxHandler;
 
@@ -165,11 +165,16 @@ namespace RvDeepClean.Components
 
             // Modify model
             App.rUtils.resultState = ResultState.Processing;
-            StartProcessing();
-
-            // Stop dismissing errors and warnings
-            app.FailuresProcessing -= fHandler.DismissFailures;
-            App.rUtils.uiControlledApp.DialogBoxShowing -= ShowDialogBoxHandler;
+            try
+            {
+                StartProcessing();
+            }
+            finally
+            {
+                // Stop dismissing errors and warnings
+                app.FailuresProcessing -= fHandler.DismissFailures;
+                App.rUtils.uiControlledApp.DialogBoxShowing -= ShowDialogBoxHandler;
+            }
 
             // Show errors and warnings
             if (fHandler.hasFailures || config.LogAllIds)
@@ -1935,8 +1940,9 @@ namespace RvDeepClean.Components
             Parameter sheetPar = v.get_Parameter(BuiltInParameter.VIEWER_SHEET_NUMBER);
             Parameter namePar = v.get_Parameter(BuiltInParameter.VIEWER_SHEET_NAME);
 
-            // Either the sheet number or the sheet name being set counts as placed.
-            return sheetPar.AsString() != null || namePar.AsString() != null;
+            // Either the sheet number or the sheet name being set counts as placed. Views without
+            // these parameters (schedules, legends) don't count.
+            return sheetPar?.AsString() != null || namePar?.AsString() != null;
         }
 
         public static List<ResultItem> DeleteSheets(MainViewModel config, Document doc)
@@ -2567,16 +2573,16 @@ namespace RvDeepClean.Components
                             LogMessageAndIncrement($"Setting workset for Revit import type ID {rlt.Id.IntegerValue}.");
 
                         p.Set(typeWorksetIdInt);
-                    }
 
-                    // Log the fix
-                    logItems.Add(new ResultItem
-                    {
-                        Name = e.Name,
-                        Id = e.Id.IntegerValue,
-                        Result = "Match RVT link type to RVT link instance's workset",
-                        Category = Utils.PascalToSentenceCase(e.Category?.Name)
-                    });
+                        // Log the fix
+                        logItems.Add(new ResultItem
+                        {
+                            Name = e.Name,
+                            Id = e.Id.IntegerValue,
+                            Result = "Match RVT link type to RVT link instance's workset",
+                            Category = Utils.PascalToSentenceCase(e.Category?.Name)
+                        });
+                    }
                 }
 
                 t1.Commit();
@@ -2610,16 +2616,16 @@ namespace RvDeepClean.Components
                             LogMessageAndIncrement($"Setting workset for CAD import type ID {cadLinkType.Id.IntegerValue}.");
 
                         p.Set(typeWorksetIdInt);
-                    }
 
-                    // Log the fix
-                    logItems.Add(new ResultItem
-                    {
-                        Name = cadLinkType.Name,
-                        Id = cadLinkType.Id.IntegerValue,
-                        Result = "Match CAD file type to CAD instance's workset",
-                        Category = Utils.PascalToSentenceCase(cadLinkType.Category?.Name)
-                    });
+                        // Log the fix
+                        logItems.Add(new ResultItem
+                        {
+                            Name = cadLinkType.Name,
+                            Id = cadLinkType.Id.IntegerValue,
+                            Result = "Match CAD file type to CAD instance's workset",
+                            Category = Utils.PascalToSentenceCase(cadLinkType.Category?.Name)
+                        });
+                    }
                 }
 
                 t1.Commit();

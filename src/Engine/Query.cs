@@ -53,7 +53,9 @@ namespace RvDeepClean.Engine
                 // A spatial tag that does not tag into a link returns false at once.
                 if(!spTag.IsTaggingLink) return false;
                 if (spTag is RoomTag roomTag) return roomTag.TaggedRoomId.IsFromUnloadedLink(doc);
-                else if (spTag is Autodesk.Revit.DB.Mechanical.SpaceTag || spTag is AreaTag) { return true; }
+                // A space or area tag into a link finds no space or area while that link is unloaded.
+                else if (spTag is Autodesk.Revit.DB.Mechanical.SpaceTag spaceTag) { return spaceTag.Space == null; }
+                else if (spTag is AreaTag areaTag) { return areaTag.Area == null; }
             }
             return false;
         }

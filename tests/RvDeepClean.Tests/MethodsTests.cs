@@ -31,6 +31,7 @@ namespace RvDeepClean.Tests
             Assert.True(Methods.IsViewOnSheet(numbered));
             Assert.True(Methods.IsViewOnSheet(named));
             Assert.False(Methods.IsViewOnSheet(loose));
+            Assert.False(Methods.IsViewOnSheet(new ViewSchedule()));
         }
 
         [Fact]

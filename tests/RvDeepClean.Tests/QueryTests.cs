@@ -41,11 +41,15 @@ namespace RvDeepClean.Tests
             hostTag.TaggedIds.Add(new LinkElementId(wall.Id));
             var roomTag = doc.Add(new RoomTag { IsTaggingLink = true, TaggedRoomId = new LinkElementId(unloaded.Id, new ElementId(8)) });
             var areaTag = doc.Add(new AreaTag { IsTaggingLink = false });
+            var unloadedAreaTag = doc.Add(new AreaTag { IsTaggingLink = true });
+            var loadedSpaceTag = doc.Add(new Autodesk.Revit.DB.Mechanical.SpaceTag { IsTaggingLink = true, Space = new Autodesk.Revit.DB.Mechanical.Space() });
 
             Assert.True(linkedTag.TagsUnloadedLink());
             Assert.False(hostTag.TagsUnloadedLink());
             Assert.True(roomTag.TagsUnloadedLink());
             Assert.False(areaTag.TagsUnloadedLink());
+            Assert.True(unloadedAreaTag.TagsUnloadedLink());
+            Assert.False(loadedSpaceTag.TagsUnloadedLink());
         }
 
         [Fact]

@@ -110,7 +110,11 @@ namespace Autodesk.Revit.DB
         public bool IsTaggingLink { get; set; }
     }
 
-    public class AreaTag : SpatialElementTag { }
+    public class AreaTag : SpatialElementTag
+    {
+        /// <summary>Stand-in: null when the area is in a link that isn't loaded.</summary>
+        public Area Area { get; set; }
+    }
 
     public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
 

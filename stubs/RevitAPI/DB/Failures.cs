@@ -167,5 +167,9 @@ namespace Autodesk.Revit.DB.Architecture
 namespace Autodesk.Revit.DB.Mechanical
 {
     public class Space : SpatialElement { }
-    public class SpaceTag : SpatialElementTag { }
+    public class SpaceTag : SpatialElementTag
+    {
+        /// <summary>Stand-in: null when the space is in a link that isn't loaded.</summary>
+        public Space Space { get; set; }
+    }
 }

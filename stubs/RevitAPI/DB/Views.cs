@@ -29,6 +29,8 @@ namespace Autodesk.Revit.DB
         public View(ViewType viewType)
         {
             ViewType = viewType;
+            // Schedules and legends, which may stand on many sheets, have no sheet number or name.
+            if (viewType == ViewType.Schedule || viewType == ViewType.Legend) return;
             SetParameter(BuiltInParameter.VIEWER_SHEET_NUMBER, null);
             SetParameter(BuiltInParameter.VIEWER_SHEET_NAME, null);
         }
@@ -98,6 +100,7 @@ namespace Autodesk.Revit.DB
         public void PlaceView(View view)
         {
             placedViewIds.Add(view.Id);
+            if (view.get_Parameter(BuiltInParameter.VIEWER_SHEET_NUMBER) == null) return;
             view.SetParameter(BuiltInParameter.VIEWER_SHEET_NUMBER, SheetNumber);
             view.SetParameter(BuiltInParameter.VIEWER_SHEET_NAME, Name);
         }
