@@ -149,7 +149,7 @@ namespace RvDeepClean.Components
 
             // The caller blocks here until the progress window thread calls Set. This guarantees
             // RvbUtils.progressWindow exists before StartProcessing and IncrementBar touch it.
-            var h = _progressWindowWaitHandle = new AutoResetEvent(false);
+            _progressWindowWaitHandle = new AutoResetEvent(false);
 
             using (_progressWindowWaitHandle)
             {
@@ -341,7 +341,7 @@ namespace RvDeepClean.Components
             // Counts how many of the five name-based view purges are switched on. GetTempViewIds
             // advances the bar by this count, so the progress total set in StartProcessing still
             // lines up. For example, if copied and 3D purges are on, the count is 2.
-            var cmdCount = list.Select(x => x).Where(x => x).Count();
+            var cmdCount = list.Where(x => x).Count();
 
             if (cmdCount > 0)
             {
@@ -943,9 +943,8 @@ namespace RvDeepClean.Components
             IList<Element> lines = new FilteredElementCollector(doc)
                 .OfClass(typeof(CurveElement)).ToElements();
 
-            foreach (Element e in lines)
+            foreach (CurveElement c in lines)
             {
-                CurveElement c = (CurveElement)e;
                 styleIdInts.Add(c.LineStyle.Id.IntegerValue);
             }
 
@@ -1486,7 +1485,7 @@ namespace RvDeepClean.Components
             List<ElementId> bundleIds = new List<ElementId>(); //bundle to delete
 
             foreach (ImportInstance instance in new FilteredElementCollector(doc)
-                         .OfClass(typeof(ImportInstance)).Cast<ImportInstance>())
+                         .OfClass(typeof(ImportInstance)))
             {
                 if (instance.ViewSpecific)
                 {
@@ -1645,7 +1644,7 @@ namespace RvDeepClean.Components
             // Find materials to delete and send to list
             FilteredElementCollector c1 = new FilteredElementCollector(doc).OfClass(typeof(Material));
 
-            foreach (Material mat in c1.Cast<Material>())
+            foreach (Material mat in c1)
             {
                 // Cannot delete any model 'earth' material
                 if (mat.Name == "Earth")
@@ -1726,9 +1725,8 @@ namespace RvDeepClean.Components
                 }
 
                 // Find topo surfaces
-                if (elem is TopographySurface)
+                if (elem is TopographySurface topElem)
                 {
-                    TopographySurface topElem = elem as TopographySurface;
                     matIds.Add(topElem.MaterialId);
                 }
 
@@ -1847,11 +1845,9 @@ namespace RvDeepClean.Components
             if (config._KeepViewsOnSheets)
             {
                 // Get views on sheets
-                foreach (Element e in new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance)))
+                foreach (ScheduleSheetInstance ss in new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance)))
                 {
-                    ScheduleSheetInstance ss = (ScheduleSheetInstance)e;
-                    int idInt = ss.ScheduleId.IntegerValue;
-                    vIdIntsToKeep.Add(idInt);
+                    vIdIntsToKeep.Add(ss.ScheduleId.IntegerValue);
                 }
             }
 
@@ -1860,7 +1856,7 @@ namespace RvDeepClean.Components
 
             // Get views
             List<ElementId> obsViewIds = new List<ElementId>();
-            foreach (View v in new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>())
+            foreach (View v in new FilteredElementCollector(doc).OfClass(typeof(View)))
             {
                 // Avoid browser views
                 var viewType = v.ViewType;
@@ -1927,7 +1923,6 @@ namespace RvDeepClean.Components
 
             // Return only the view ids with exception to the ones to be placed on sheets
             List<ElementId> resultIds = obsViewIds
-                .Select(x => x)
                 .Where(x => !vIdIntsToKeep.Contains(x.IntegerValue))
                 .ToList();
 
@@ -1958,9 +1953,8 @@ namespace RvDeepClean.Components
             {
                 FilteredElementCollector c1 = new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance));
 
-                foreach (Element e in c1)
+                foreach (ScheduleSheetInstance vp in c1)
                 {
-                    ScheduleSheetInstance vp = (ScheduleSheetInstance)e;
                     ViewSchedule vs = doc.GetElement(vp.ScheduleId) as ViewSchedule;
 
                     // Names starting with "<" are skipped. The code comment ties this to legends
