@@ -1147,8 +1147,8 @@ namespace RvDeepClean.Components
                             case IndependentTag independentTag:
                                 tagText = independentTag.TagText;
                                 break;
-                            case SpatialElementTag tag2:
-                                tagText = tag2.TagText;
+                            case SpatialElementTag spatialTag:
+                                tagText = spatialTag.TagText;
                                 break;
                             default:
                                 cantGetTagText = true;
