@@ -98,8 +98,7 @@ namespace RvDeepClean
                 if (File.Exists(file))
                 {
                     var fileInfo = new FileInfo(file);
-                    var isReadOnly = fileInfo.IsReadOnly;
-                    if (isReadOnly)
+                    if (fileInfo.IsReadOnly)
                     {
                         MessageBox.Show("The selected file is read-only");
                         return;
@@ -199,7 +198,7 @@ namespace RvDeepClean
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(string.Format("Please go to " + url));
+                    MessageBox.Show("Please go to " + url);
                 }
             }
 
@@ -216,7 +215,7 @@ namespace RvDeepClean
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(string.Format("Please email your feature request to support@vendor.example"));
+                System.Windows.MessageBox.Show("Please email your feature request to support@vendor.example");
             }
         }
 
@@ -258,7 +257,7 @@ namespace RvDeepClean
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(string.Format("Please go to " + url));
+                    MessageBox.Show("Please go to " + url);
                 }
             }
 
@@ -281,7 +280,7 @@ namespace RvDeepClean
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(string.Format("Please go to " + url));
+                    MessageBox.Show("Please go to " + url);
                 }
             }
 
