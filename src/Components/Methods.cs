@@ -2006,8 +2006,7 @@ namespace RvDeepClean.Components
 
             c.Dispose();
 
-            List<ResultItem> logItems = SafeDelete(doc, obsSheetIds, "Delete sheets", config);
-            return logItems;
+            return SafeDelete(doc, obsSheetIds, "Delete sheets", config);
         }
 
         #endregion

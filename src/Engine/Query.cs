@@ -31,8 +31,7 @@ namespace RvDeepClean.Engine
             };
             exporter.Export(new List<ElementId> { doc.ActiveView.Id });
 
-            Dictionary<ElementId, ExistingTag> allExisting = ctx.ExistingTagsById();
-            return allExisting;
+            return ctx.ExistingTagsById();
         }
 
         /// <summary>
