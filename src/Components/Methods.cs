@@ -2393,7 +2393,7 @@ namespace RvDeepClean.Components
 
             if (linkWorkset == RvtLinkWorkset.Common)
             {
-                return PlaceRvLinksOnCommonWorkset(doc);
+                return PlaceRvtLinksOnCommonWorkset(doc);
             }
 
             if (linkWorkset == RvtLinkWorkset.Separate)
@@ -2404,7 +2404,7 @@ namespace RvDeepClean.Components
             return logItems;
         }
 
-        public static List<ResultItem> PlaceRvLinksOnCommonWorkset(Document doc)
+        public static List<ResultItem> PlaceRvtLinksOnCommonWorkset(Document doc)
         {
             List<ResultItem> logItems = new List<ResultItem>();
 
