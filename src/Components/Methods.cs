@@ -582,9 +582,10 @@ namespace RvDeepClean.Components
         private static List<ElementId> GetUnusedParameterIds(Document doc)
         {
             IncrementBar("Detecting unused parameters", 1);
-            // Excluding id -1 turns the collector into one over every element, types included. The
-            // collector is reused for every binding, so each parameter rescans the whole model.
-            List<ElementId> idsToKeep = new List<ElementId> { new ElementId(-1) };
+            // Excluding the invalid id turns the collector into one over every element, types
+            // included. The collector is reused for every binding, so each parameter rescans the
+            // whole model.
+            List<ElementId> idsToKeep = new List<ElementId> { ElementId.InvalidElementId };
             FilteredElementCollector c = new FilteredElementCollector(doc).Excluding(idsToKeep);
             List<ElementId> unusedBoundParamIds = new List<ElementId>();
             BindingMap map = doc.ParameterBindings;
@@ -1255,7 +1256,7 @@ namespace RvDeepClean.Components
 
                     // A grouped grid can't change workset on its own. It is reported and skipped,
                     // and the rest still move.
-                    if (parentId != null && parentId.IntegerValue != -1)
+                    if (parentId != null && parentId != ElementId.InvalidElementId)
                     {
                         fHandler.LogFailure($"Can't change workset of grid {e.Id} because it's inside a group", null, true);
                         continue;
@@ -2229,7 +2230,7 @@ namespace RvDeepClean.Components
                     // Ignore if it's a level nested in a group
                     var parentId = e.GroupId;
 
-                    if (parentId != null && parentId.IntegerValue != -1)
+                    if (parentId != null && parentId != ElementId.InvalidElementId)
                     {
                         fHandler.LogFailure($"Can't change workset of level {e.Id} because it's inside a group", null, true);
                         continue;
@@ -3087,7 +3088,7 @@ namespace RvDeepClean.Components
                 if (p == null) continue;
 
                 ElementId id = p.AsElementId();
-                if (id.IntegerValue == -1) continue;
+                if (id == ElementId.InvalidElementId) continue;
                 idIntsInUse.Add(id.IntegerValue);
             }
 
